@@ -1,0 +1,10 @@
+using Beltatra.Domain.Loop;
+
+namespace Beltatra.Domain.Spaces;
+
+/// <summary>The loop's edge to the items feature (27).</summary>
+public interface ISpaceItems
+{
+    /// <summary>Called once a loop job has ended.</summary>
+    Task ActEndedAsync(LoopJob job, CancellationToken ct);
+}
