@@ -488,14 +488,14 @@ public static class SpaceItemBook
                 ClosedAt = SpaceItemStates.Closed.Contains(write.State ?? "") ? now : null,
             };
             // The act version base is null because no earlier act exists.
-            var actCasted = SpaceItemActBook.Next(null, null, write.Act, "coworker", now);
-            if (actCasted is not null)
+            var actMade = SpaceItemActBook.Next(null, null, write.Act, "coworker", now);
+            if (actMade is not null)
             {
-                made = SpaceItemActBook.WithAct(made, actCasted, null);
+                made = SpaceItemActBook.WithAct(made, actMade, null);
             }
             return new SpaceItemResult(made, new SpaceItemEvent(spaceId, table, write.Key, now, "added", null, made.State,
-                "coworker") { ActVersion = actCasted?.Version, Outcome = actCasted is null ? null : "written" }, null, true, false)
-            { NewAct = actCasted };
+                "coworker") { ActVersion = actMade?.Version, Outcome = actMade is null ? null : "written" }, null, true, false)
+            { NewAct = actMade };
         }
         // Nothing about the pratica changes while its act runs, not even its title or values.
         if (existing.Running)
