@@ -16,5 +16,6 @@ public enum GitHubErrorKind
     LimitSpent = 7,
     Timeout = 8,
     Unreachable = 9,
-    InvalidResponse = 10
+    InvalidResponse = 10,
+    ServerError = 11
 }
