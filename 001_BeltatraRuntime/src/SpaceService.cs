@@ -116,10 +116,10 @@ public sealed class SpaceService(BeltatraOptions options, AgentLoop loop)
             foreach (var (name, value) in values)
             {
                 arguments[name] = value?.DeepClone();
-                var marks = flags[name] as JsonArray ?? [];
+                if (flags[name] is not JsonArray marks)
+                    flags[name] = marks = [];
                 if (!marks.Any(mark => mark?.GetValue<string>() == SpaceItemGivers.Operator))
                     marks.Add(SpaceItemGivers.Operator);
-                flags[name] = marks.DeepClone();
             }
             var now = DateTimeOffset.UtcNow;
             var next = SpaceItemActBook.Next(version, digest,

@@ -21,9 +21,10 @@ public sealed class RuntimeRoutesTests(GitHubStandIn github) : IClassFixture<Git
     private HttpClient Start(Action<JsonObject>? change = null, string? apiUrl = null, string agent = "ann")
     {
         var data = Directory.CreateTempSubdirectory("beltatra-").FullName;
-        foreach (var file in Directory.EnumerateFiles(Path.Combine(GitHubStandIn.Root, "001_BeltatraRuntime", "data"), "*", SearchOption.AllDirectories))
+        var example = Path.Combine(GitHubStandIn.Root, "001_BeltatraRuntime", "data");
+        foreach (var file in Directory.EnumerateFiles(example, "*", SearchOption.AllDirectories))
         {
-            var copy = Path.Combine(data, Path.GetRelativePath(Path.Combine(GitHubStandIn.Root, "001_BeltatraRuntime", "data"), file));
+            var copy = Path.Combine(data, Path.GetRelativePath(example, file));
             Directory.CreateDirectory(Path.GetDirectoryName(copy)!);
             File.Copy(file, copy);
         }
