@@ -11,7 +11,7 @@ public static class SpaceTableReader
 
     /// <summary>
     /// One cell converted to its column's type, false when it does not fit: text a string, bool true or false, date a
-    /// text yyyy-mm-dd or yyyy-mm-ddTHH:mm:ss, percent and number a number. JSON null fits every type and types to null.
+    /// text yyyy-mm-dd or yyyy-mm-ddTHH:mm:ss, percent and number a number whose size passes no SpaceItemLimits.ActNumber. JSON null fits every type and types to null.
     /// </summary>
     public static bool TypedCell(SpaceColumn column, JsonElement value, out JsonNode? typed)
     {
@@ -35,11 +35,11 @@ public static class SpaceTableReader
             case "text" or "bool" or "date":
                 return false;
             default:
-                if (value.ValueKind != JsonValueKind.Number)
+                if (value.ValueKind != JsonValueKind.Number || !value.TryGetDouble(out var number) || Math.Abs(number) > SpaceItemLimits.ActNumber)
                 {
                     return false;
                 }
-                typed = JsonValue.Create(value.GetDouble());
+                typed = JsonValue.Create(number);
                 return true;
         }
     }

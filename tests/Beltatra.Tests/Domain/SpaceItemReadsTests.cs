@@ -76,6 +76,7 @@ public sealed class SpaceItemReadsTests
     [InlineData("percent", "12.5", true, "12.5")]
     [InlineData("number", "\"12\"", false, null)]
     [InlineData("number", "null", true, null)]
+    [InlineData("number", "1e400", false, null)]
     public void TypedCell_fits_a_value_to_its_column_type(string type, string value, bool fits, string? typed)
     {
         Assert.Equal(fits, SpaceTableReader.TypedCell(new SpaceColumn("c", type), JsonDocument.Parse(value).RootElement, out var cell));

@@ -195,8 +195,10 @@ public sealed class RuntimeRoutesTests(GitHubStandIn github) : IClassFixture<Git
 
         var running = Start(space => space["items"]![1]!["actJob"] = "job-1");
         var refused = await Post(running, "/act", new { key = "REQ-8", version = 1, digest = "req8-v1" }, HttpStatusCode.Conflict);
-        Assert.Equal(("SPACE_ITEM_ACT_RUNNING", "The act of «Answer about the refund policy» is running: wait until it ends."), ((string)refused["error"]!, (string)refused["message"]!));
-        Assert.Equal("SPACE_ITEM_ACT_RUNNING", (string)(await Post(running, "/state", new { key = "REQ-8", state = "done" }, HttpStatusCode.Conflict))["error"]!);
+        Assert.Equal(("SPACE_ITEM_ACT_RUNNING", "The act of this pratica is running: wait until it ends."), ((string)refused["error"]!, (string)refused["message"]!));
+        var unmoved = await Post(running, "/state", new { key = "REQ-8", state = "done" }, HttpStatusCode.Conflict);
+        Assert.Equal("SPACE_ITEM_ACT_RUNNING", (string)unmoved["error"]!);
+        Assert.DoesNotContain("{", (string)unmoved["message"]!);
         Assert.Equal("SPACE_ITEM_ACT_NOT_QUEUED", (string)(await Post(running, "/act/stop", new { key = "REQ-8" }, HttpStatusCode.Conflict))["error"]!);
     }
 
