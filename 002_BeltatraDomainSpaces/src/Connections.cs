@@ -92,8 +92,8 @@ public enum ConnectionToolOutcome
 }
 
 /// <summary>
-/// What a call of an operation left: a success with its summary and body; a failure, where nothing was done; or the app's
-/// refusal, with the app's own words.
+/// What a call of an operation left: a success with its summary and body; a failure, where nothing was done or, for a write
+/// whose answer was lost, whether it was done is unknown; or the app's refusal, with the app's own words.
 /// </summary>
 public sealed record ConnectionToolResult(ConnectionToolOutcome Outcome, string Message, string? Body, string? Said)
 {

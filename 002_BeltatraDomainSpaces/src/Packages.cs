@@ -16,8 +16,10 @@ public interface IBeltatraApp
 
     IReadOnlyList<Uri> Sites(IConfiguration configuration);
 
+    /// <summary>The address of the MCP server that the app's maker serves for it.</summary>
     Uri McpServer { get; }
 
+    /// <summary>The app's API: its description, its default address, the setting that changes it and the secret it authenticates with.</summary>
     PackagedApi Api(IConfiguration configuration);
 }
 

@@ -73,7 +73,10 @@ public sealed class GitHubClient(HttpClient http)
         }
     }
 
-    /// <summary>The failure an HTTP answer that is not a success stands for, with GitHub's own message.</summary>
+    /// <summary>
+    /// The failure an HTTP answer that is not a success stands for, with GitHub's own message and the reasons of its
+    /// errors: each one's message, or its resource, field and code where it has none.
+    /// </summary>
     private static GitHubException Failure(HttpResponseMessage response, string text)
     {
         string? said = null;
@@ -83,6 +86,16 @@ public sealed class GitHubClient(HttpClient http)
             if (document.RootElement.ValueKind == JsonValueKind.Object && document.RootElement.TryGetProperty("message", out var message)
                 && message.ValueKind == JsonValueKind.String)
                 said = message.GetString();
+            if (document.RootElement.ValueKind == JsonValueKind.Object && document.RootElement.TryGetProperty("errors", out var errors)
+                && errors.ValueKind == JsonValueKind.Array)
+            {
+                var reasons = string.Join("; ", errors.EnumerateArray().Where(error => error.ValueKind == JsonValueKind.Object)
+                    .Select(error => Said(error, "message") ?? string.Join(" ",
+                        new[] { Said(error, "resource"), Said(error, "field"), Said(error, "code") }.OfType<string>()))
+                    .Where(reason => reason.Length > 0));
+                if (reasons.Length > 0)
+                    said = said is null ? reasons : $"{said}: {reasons}";
+            }
         }
         catch (JsonException)
         {
@@ -90,11 +103,14 @@ public sealed class GitHubClient(HttpClient http)
 
         var spent = response.Headers.TryGetValues("X-RateLimit-Remaining", out var remaining) && remaining.FirstOrDefault() == "0";
         var status = (int)response.StatusCode;
+        // GitHub's secondary rate limit: a 429, or a 403 with Retry-After.
+        var slowed = status == 429 || response.Headers.RetryAfter is not null;
         var (kind, words) = response.StatusCode switch
         {
             HttpStatusCode.Forbidden or HttpStatusCode.TooManyRequests when spent =>
                 (GitHubErrorKind.LimitSpent, "The token's GitHub rate limit is spent for now."),
-            HttpStatusCode.TooManyRequests => (GitHubErrorKind.RateLimited, "GitHub asks to slow down: too many requests just now."),
+            HttpStatusCode.Forbidden or HttpStatusCode.TooManyRequests when slowed =>
+                (GitHubErrorKind.RateLimited, "GitHub asks to slow down: too many requests just now."),
             HttpStatusCode.Unauthorized => (GitHubErrorKind.TokenRefused, "GitHub refused the connection's token."),
             HttpStatusCode.Forbidden => (GitHubErrorKind.Forbidden, "GitHub forbids this to the connection's token."),
             HttpStatusCode.NotFound => (GitHubErrorKind.NotFound, "GitHub found nothing there."),
@@ -106,6 +122,11 @@ public sealed class GitHubClient(HttpClient http)
         };
         return new GitHubException(kind, said is null ? words : $"{words} GitHub said: {said}", said);
     }
+
+    /// <summary>A text member of a JSON object; null when it is missing, empty or no text.</summary>
+    private static string? Said(JsonElement error, string name)
+        => error.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.String && value.GetString() is { Length: > 0 } text
+            ? text : null;
 }
 
 /// <summary>A successful answer of GitHub: its body, and whether a next page follows (the Link header's rel="next").</summary>

@@ -410,5 +410,6 @@ public static partial class GitHubApiStandIn
         Results.Text(JsonSerializer.Serialize(value, Store.Options), "application/json; charset=utf-8", statusCode: status);
     private static IResult Error(int status, string message) => Json(new { Message = message }, status);
     private static IResult NotFound() => Error(404, "Not Found");
-    private static IResult Invalid(string message) => Error(422, "Validation Failed: " + message);
+    /// <summary>GitHub's 422: Validation Failed, with the reason in its errors.</summary>
+    private static IResult Invalid(string message) => Json(new { Message = "Validation Failed", Errors = new[] { new { Message = message } } }, 422);
 }

@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Sockets;
 using System.Text.Json;
 using Beltatra.Domain.Connections;
 
@@ -54,8 +56,9 @@ public sealed class GitHubConnectorTests(GitHubStandIn github) : IClassFixture<G
     [Fact]
     public async Task List_with_a_query_or_filtered_pulls_searches()
     {
-        var (result, body) = await Call("list", """{"kind":"issues","repo":"acme/shop","labels":"help wanted","state":"all"}""");
-        Assert.Equal(["2"], Numbers(body));
+        var (result, body) = await Call("list", """{"kind":"issues","repo":"acme/shop","query":"coupon","state":"all"}""");
+        Assert.Equal(["1", "3"], Numbers(body).Order());
+        Assert.Contains("of 2 found", result.Message);
 
         (result, body) = await Call("list", """{"kind":"pulls","repo":"acme/shop","labels":"bug"}""");
         Assert.Equal(["4"], Numbers(body));
@@ -66,11 +69,13 @@ public sealed class GitHubConnectorTests(GitHubStandIn github) : IClassFixture<G
     [Fact]
     public async Task Read_an_issue_with_a_page_of_comments()
     {
-        var (result, body) = await Call("read", """{"repo":"acme/shop","number":1,"comments_page":2}""");
+        var (result, body) = await Call("read", """{"repo":"acme/shop","number":1,"comments_page":1}""");
 
         Assert.Equal(ConnectionToolOutcome.Success, result.Outcome);
         Assert.False(body.GetProperty("pull_request").GetBoolean());
-        Assert.Equal(5, body.GetProperty("comments_total").GetInt32());
+        Assert.Equal((5, 1, false), (body.GetProperty("comments_total").GetInt32(), body.GetProperty("comments_page").GetInt32(), body.GetProperty("comments_next").GetBoolean()));
+        Assert.Equal(["I can reproduce it.", "Also with free shipping."], body.GetProperty("comments").EnumerateArray().Take(2).Select(comment => comment.GetProperty("body").GetString()));
+        Assert.Equal(5, body.GetProperty("comments").GetArrayLength());
         Assert.Equal(["bug"], body.GetProperty("labels").EnumerateArray().Select(label => label.GetString()));
     }
 
@@ -147,6 +152,19 @@ public sealed class GitHubConnectorTests(GitHubStandIn github) : IClassFixture<G
         var (missing, _) = await Call("read", """{"repo":"acme/shop","number":99}""");
         Assert.Equal(ConnectionToolOutcome.Refusal, missing.Outcome);
         Assert.Contains("does not exist, or this token cannot see it", missing.Message);
+    }
+
+    [Fact]
+    public async Task A_write_GitHub_does_not_answer_has_an_unknown_outcome()
+    {
+        var closed = new TcpListener(IPAddress.Loopback, 0);
+        closed.Start();
+        var port = ((IPEndPoint)closed.LocalEndpoint).Port;
+        closed.Stop();
+
+        var (result, _) = await Call("create_issue", """{"repo":"acme/shop","title":"Lost"}""", github.Access(address: $"https://127.0.0.1:{port}/"));
+
+        Assert.Contains("Whether GitHub applied it is unknown", result.Message);
     }
 
     [Theory]
