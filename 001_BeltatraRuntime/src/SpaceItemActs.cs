@@ -166,11 +166,14 @@ public sealed class ItemActForms(IEnumerable<IConnector> connectors, AgentConnec
                     return $"{name} is required";
                 continue;
             }
+            // A number whose size passes SpaceItemLimits.ActNumber fits no number field.
+            var number = kind == JsonValueKind.Number && JsonSerializer.SerializeToElement(value).TryGetDouble(out var size)
+                && Math.Abs(size) <= SpaceItemLimits.ActNumber ? size : (double?)null;
             var fits = field.Kind switch
             {
                 SpaceItemActKinds.Text => kind == JsonValueKind.String,
-                SpaceItemActKinds.Number => kind == JsonValueKind.Number,
-                SpaceItemActKinds.Integer => kind == JsonValueKind.Number && decimal.IsInteger(value!.GetValue<decimal>()),
+                SpaceItemActKinds.Number => number is not null,
+                SpaceItemActKinds.Integer => number is { } given && double.IsInteger(given),
                 SpaceItemActKinds.Boolean => kind is JsonValueKind.True or JsonValueKind.False,
                 _ => true,
             };
