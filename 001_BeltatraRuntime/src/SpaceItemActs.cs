@@ -166,9 +166,9 @@ public sealed class ItemActForms(IEnumerable<IConnector> connectors, AgentConnec
                     return $"{name} is required";
                 continue;
             }
-            // A number whose size passes SpaceItemLimits.ActNumber fits no number field.
-            var number = kind == JsonValueKind.Number && JsonSerializer.SerializeToElement(value).TryGetDouble(out var size)
-                && Math.Abs(size) <= SpaceItemLimits.ActNumber ? size : (double?)null;
+            // A number fits a number field as it fits a Number column: within SpaceItemLimits.ActNumber.
+            var number = SpaceTableReader.TypedCell(new SpaceColumn(name, "number"), JsonSerializer.SerializeToElement(value), out var cell)
+                ? cell?.GetValue<double>() : null;
             var fits = field.Kind switch
             {
                 SpaceItemActKinds.Text => kind == JsonValueKind.String,
