@@ -683,7 +683,7 @@ public static class SpaceItemBook
 
     /// <summary>Writes a rule's reason on the pratica with an «updated» event; the same reason again changes nothing.</summary>
     public static SpaceItemResult Annotate(SpaceItem item, string reason, DateTimeOffset now)
-        => item.Reason == reason
+        => item.Reason == (reason is { Length: > 0 } ? Clip(reason, 300) : null)
             ? new SpaceItemResult(item, null, null, false, true)
             : new SpaceItemResult(item with { Reason = reason is { Length: > 0 } ? Clip(reason, 300) : null, Updated = now, UpdatedBy = "rule" },
                 new SpaceItemEvent(item.SpaceId, item.Table, item.Key, now, "updated", item.State, item.State, "rule"), null, false, false);
