@@ -747,7 +747,7 @@ public sealed partial class GitHubConnector(GitHubClient client) : IConnector
                 labels = Items(answer.RootElement).Select(item => Text(item, "name") ?? "").Where(name => name.Length > 0).ToList();
                 removed++;
             }
-            catch (GitHubException failure) when (failure.Kind == GitHubErrorKind.NotFound)
+            catch (GitHubException failure) when (failure.Kind == GitHubErrorKind.NotFound && failure.Said == "Label does not exist")
             {
                 absent++;
             }
