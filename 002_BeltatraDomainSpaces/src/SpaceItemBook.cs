@@ -675,7 +675,7 @@ public static class SpaceItemBook
             State = to,
             Updated = now,
             UpdatedBy = actor,
-            Reason = reason is { Length: > 0 } ? Clip(reason, 300) : null,
+            Reason = StoredReason(reason),
             ClosedAt = SpaceItemStates.Closed.Contains(to) ? now : null,
         };
         return new SpaceItemResult(moved, new SpaceItemEvent(item.SpaceId, item.Table, item.Key, now, "state", from, to, actor));
@@ -683,9 +683,9 @@ public static class SpaceItemBook
 
     /// <summary>Writes a rule's reason on the pratica with an «updated» event; the same reason again changes nothing.</summary>
     public static SpaceItemResult Annotate(SpaceItem item, string reason, DateTimeOffset now)
-        => item.Reason == (reason is { Length: > 0 } ? Clip(reason, 300) : null)
+        => item.Reason == StoredReason(reason)
             ? new SpaceItemResult(item, null, null, false, true)
-            : new SpaceItemResult(item with { Reason = reason is { Length: > 0 } ? Clip(reason, 300) : null, Updated = now, UpdatedBy = "rule" },
+            : new SpaceItemResult(item with { Reason = StoredReason(reason), Updated = now, UpdatedBy = "rule" },
                 new SpaceItemEvent(item.SpaceId, item.Table, item.Key, now, "updated", item.State, item.State, "rule"), null, false, false);
 
     /// <summary>
@@ -751,4 +751,7 @@ public static class SpaceItemBook
     /// The result never exceeds most. With 40, a longer text keeps 39 characters and an ellipsis.
     /// </summary>
     private static string Clip(string text, int most = 40) => text.Length > most ? text[..(most - 1)] + "…" : text;
+
+    /// <summary>A reason as the pratica keeps it: clipped to 300 characters, and none for an empty one.</summary>
+    private static string? StoredReason(string? reason) => reason is { Length: > 0 } ? Clip(reason, 300) : null;
 }
