@@ -32,7 +32,7 @@ public static partial class SpaceItemActBook
         {
             if (!ActMembers.Contains(member.Name))
             {
-                refusal = $"act.{Clip(member.Name)} is no member of act (tool, arguments, final_act, intent, shown, flags)";
+                refusal = $"act.{SpaceItemBook.Clip(member.Name, 40)} is no member of act (tool, arguments, final_act, intent, shown, flags)";
                 return false;
             }
         }
@@ -155,8 +155,6 @@ public static partial class SpaceItemActBook
     private static bool IsName(string name) => name.Length is > 0 and <= SpaceItemLimits.ActName && !name.Any(char.IsControl);
 
     private static int Chars(JsonElement value) => value.ValueKind == JsonValueKind.String ? value.GetString()!.Length : value.GetRawText().Length;
-
-    private static string Clip(string text) => text.Length > 40 ? text[..39] + "…" : text;
 
     [GeneratedRegex("^[a-z][a-z0-9_]*\\.[a-z][a-z0-9_]*$")]
     private static partial Regex ToolPattern();

@@ -750,7 +750,7 @@ public static class SpaceItemBook
     /// <summary>
     /// The result never exceeds most. With 40, a longer text keeps 39 characters and an ellipsis.
     /// </summary>
-    private static string Clip(string text, int most = 40) => text.Length > most ? text[..(most - 1)] + "…" : text;
+    internal static string Clip(string text, int most = 40) => text.Length > most ? text[..(most - 1)] + "…" : text;
 
     /// <summary>A reason as the pratica keeps it: clipped to 300 characters, and none for an empty one.</summary>
     private static string? StoredReason(string? reason) => reason is { Length: > 0 } ? Clip(reason, 300) : null;
