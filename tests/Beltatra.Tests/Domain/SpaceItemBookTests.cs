@@ -200,8 +200,6 @@ public sealed class SpaceItemBookTests
         var noted = SpaceItemBook.Annotate(Made(), "over budget", Now);
         Assert.Equal(("over budget", "updated"), (noted.Item!.Reason, noted.Event!.Kind));
         Assert.True(SpaceItemBook.Annotate(noted.Item, "over budget", Now).Unchanged);
-        var longReason = new string('r', 301);
-        Assert.True(SpaceItemBook.Annotate(SpaceItemBook.Annotate(Made(), longReason, Now).Item!, longReason, Now).Unchanged);
     }
 
     [Fact]

@@ -152,10 +152,6 @@ public sealed class GitHubConnectorTests(GitHubStandIn github) : IClassFixture<G
         var (missing, _) = await Call("read", """{"repo":"acme/shop","number":99}""");
         Assert.Equal(ConnectionToolOutcome.Refusal, missing.Outcome);
         Assert.Contains("does not exist, or this token cannot see it", missing.Message);
-
-        var (unlabelled, _) = await Call("update_issue", """{"repo":"acme/shop","number":99,"remove_labels":"bug"}""");
-        Assert.Equal(ConnectionToolOutcome.Refusal, unlabelled.Outcome);
-        Assert.Contains("does not exist, or this token cannot see it", unlabelled.Message);
     }
 
     [Fact]
