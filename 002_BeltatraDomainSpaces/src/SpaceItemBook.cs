@@ -752,6 +752,6 @@ public static class SpaceItemBook
     /// </summary>
     internal static string Clip(string text, int most = 40) => text.Length > most ? text[..(most - 1)] + "…" : text;
 
-    /// <summary>A reason as the pratica keeps it: clipped to 300 characters, and none for an empty one.</summary>
-    private static string? StoredReason(string? reason) => reason is { Length: > 0 } ? Clip(reason, 300) : null;
+    /// <summary>A reason as the pratica keeps it: clipped to SpaceItemLimits.Reason characters, and none for an empty one.</summary>
+    private static string? StoredReason(string? reason) => reason is { Length: > 0 } ? Clip(reason, SpaceItemLimits.Reason) : null;
 }
