@@ -17,11 +17,11 @@ public sealed class RuntimeRoutesTests(GitHubStandIn github) : IClassFixture<Git
 
     public void Dispose() => started.ForEach(one => one.Dispose());
 
-    /// <summary>A runtime on a fresh copy of 001_BeltatraRuntime/data, its GitHub connection on the stand-in.</summary>
+    /// <summary>A runtime on a fresh copy of Beltatra.Runtime/data, its GitHub connection on the stand-in.</summary>
     private HttpClient Start(Action<JsonObject>? change = null, string? apiUrl = null, string agent = "ann")
     {
         var data = Directory.CreateTempSubdirectory("beltatra-").FullName;
-        var example = Path.Combine(GitHubStandIn.Root, "001_BeltatraRuntime", "data");
+        var example = Path.Combine(GitHubStandIn.Root, "Beltatra.Runtime", "data");
         foreach (var file in Directory.EnumerateFiles(example, "*", SearchOption.AllDirectories))
         {
             var copy = Path.Combine(data, Path.GetRelativePath(example, file));
