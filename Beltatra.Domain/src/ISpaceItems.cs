@@ -2,7 +2,7 @@ using Beltatra.Domain.Loop;
 
 namespace Beltatra.Domain.Spaces;
 
-/// <summary>The loop's edge to the items feature (27).</summary>
+/// <summary>The loop's edge to the items feature.</summary>
 public interface ISpaceItems
 {
     /// <summary>Called once a loop job has ended.</summary>

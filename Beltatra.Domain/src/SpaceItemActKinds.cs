@@ -1,6 +1,6 @@
 namespace Beltatra.Domain.Spaces;
 
-/// <summary>The item act answer's per-column kinds (27).</summary>
+/// <summary>The item act answer's per-column kinds.</summary>
 public static class SpaceItemActKinds
 {
     /// <summary>
@@ -10,6 +10,6 @@ public static class SpaceItemActKinds
     public const string Number = "number";
     public const string Integer = "integer";
     public const string Boolean = "boolean";
-    /// <summary>Every declared kind outside the four above (27).</summary>
+    /// <summary>Every declared kind outside the four above.</summary>
     public const string Other = "other";
 }

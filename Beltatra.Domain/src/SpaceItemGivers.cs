@@ -1,6 +1,6 @@
 namespace Beltatra.Domain.Spaces;
 
-/// <summary>The two natural recording hands (§27, GD-17): the model through the composed commands, an operator through the admin hand.</summary>
+/// <summary>The two natural recording hands: the model through the composed commands, an operator through the admin hand.</summary>
 public static class SpaceItemGivers
 {
     /// <summary>

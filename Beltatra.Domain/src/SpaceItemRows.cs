@@ -3,7 +3,7 @@ using System.Text.Json.Nodes;
 
 namespace Beltatra.Domain.Spaces;
 
-/// <summary>Display reads (27): pure functions, no state. A table with history keeps the rows of items that are no longer Open; otherwise only Open items are shown.</summary>
+/// <summary>Display reads: pure functions, no state. A table with history keeps the rows of items that are no longer Open; otherwise only Open items are shown.</summary>
 public static partial class SpaceItemRows
 {
     /// <summary>
