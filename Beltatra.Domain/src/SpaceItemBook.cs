@@ -41,14 +41,14 @@ public static class SpaceItemBook
         // A key is required. Text leaves the refusal null when the key is absent or empty, and ??=
         // fills in the generic message only then. A type or length refusal from Text stands as it
         // is.
-        if (!Text(args, "key", 200, out var key, out refusal) || key is not { Length: > 0 })
+        if (!Text(args, "key", SpaceItemLimits.Key, out var key, out refusal) || key is not { Length: > 0 })
         {
-            refusal ??= $"key is the pratica's key, 1 to {200} characters: a mail's message id, a document's number";
+            refusal ??= $"key is the pratica's key, 1 to {SpaceItemLimits.Key} characters: a mail's message id, a document's number";
             return false;
         }
         // Title must fit on one line. The note may hold tabs and line breaks (lines: true).
-        if (!Text(args, "title", 160, out var title, out refusal)
-            || !Text(args, "note", 2000, out var note, out refusal, lines: true))
+        if (!Text(args, "title", SpaceItemLimits.Title, out var title, out refusal)
+            || !Text(args, "note", SpaceItemLimits.Note, out var note, out refusal, lines: true))
         {
             return false;
         }
@@ -293,10 +293,10 @@ public static class SpaceItemBook
         }
         // The limit applies to the serialized reference, label included. For example, a
         // 1000-character path plus a 120-character label still fits within 2000.
-        if (source.ToJsonString().Length > 2000)
+        if (source.ToJsonString().Length > SpaceItemLimits.SourceChars)
         {
             source = null;
-            refusal = $"source is at most {2000} characters";
+            refusal = $"source is at most {SpaceItemLimits.SourceChars} characters";
             return false;
         }
         return true;
@@ -357,12 +357,11 @@ public static class SpaceItemBook
     {
         compare = null;
         refusal = null;
-        const int sourceComparePairs = 40;
 
         // More than 40 pairs is refused as a whole, with no partial list.
-        if (given.ValueKind != JsonValueKind.Array || given.GetArrayLength() > sourceComparePairs)
+        if (given.ValueKind != JsonValueKind.Array || given.GetArrayLength() > SpaceItemLimits.Pairs)
         {
-            refusal = $"compare is a list of at most {sourceComparePairs} pairs {{label, here, there, same?}}";
+            refusal = $"compare is a list of at most {SpaceItemLimits.Pairs} pairs {{label, here, there, same?}}";
             return false;
         }
         var pairs = new List<SpaceItemPair>();
@@ -382,7 +381,7 @@ public static class SpaceItemBook
                     var text = value.ValueKind == JsonValueKind.String ? value.GetString()! : value.GetRawText();
                     // The 500-character limit is checked before trimming, so surrounding spaces
                     // count here, unlike in Text.
-                    return text.Length > 500 || text.Any(char.IsControl) ? null : text.Trim();
+                    return text.Length > SpaceItemLimits.PairChars || text.Any(char.IsControl) ? null : text.Trim();
                 }
                 return null;
             }
@@ -394,7 +393,7 @@ public static class SpaceItemBook
             if (label is not { Length: > 0 } || here is null || there is null
                 || pair.EnumerateObject().Any(member => member.Name is not ("label" or "here" or "there" or "same")))
             {
-                refusal = $"compare[{index}] is {{label, here, there, same?}}: texts of at most {500} characters on one line";
+                refusal = $"compare[{index}] is {{label, here, there, same?}}: texts of at most {SpaceItemLimits.PairChars} characters on one line";
                 return false;
             }
             // An explicit true or false wins. Otherwise same compares here and there ignoring
@@ -474,7 +473,7 @@ public static class SpaceItemBook
                 return SpaceItemResult.Refused("SPACE_ITEM_MEMBER", "title is needed for a new pratica: one line the list shows");
             }
             // A list that has reached 500 open or 5000 in total refuses new pratiche.
-            if (open >= 500 || total >= 5000)
+            if (open >= SpaceItemLimits.Queue || total >= SpaceItemLimits.Total)
             {
                 return Full(open);
             }
@@ -519,7 +518,7 @@ public static class SpaceItemBook
         }
         // Reopening adds to the open count, so it is held to the 500 limit. Updating an open
         // pratica is not.
-        if (reviving && open >= 500)
+        if (reviving && open >= SpaceItemLimits.Queue)
         {
             return Full(open);
         }
@@ -580,7 +579,7 @@ public static class SpaceItemBook
     {
         if (existing is null)
         {
-            if (open >= 500 || total >= 5000)
+            if (open >= SpaceItemLimits.Queue || total >= SpaceItemLimits.Total)
             {
                 return Full(open);
             }
@@ -597,7 +596,7 @@ public static class SpaceItemBook
         }
         // A closed pratica brought back by a rule becomes open again, so it counts toward the 500
         // open limit.
-        if (open >= 500)
+        if (open >= SpaceItemLimits.Queue)
         {
             return Full(open);
         }
@@ -666,7 +665,7 @@ public static class SpaceItemBook
                 $"a pratica {StateWords(from)} cannot go to {StateWords(to)} here");
         }
         // Only a move from closed to open is held to the 500 limit.
-        if (!item.IsOpen && SpaceItemStates.IsOpen(to) && open >= 500)
+        if (!item.IsOpen && SpaceItemStates.IsOpen(to) && open >= SpaceItemLimits.Queue)
         {
             return Full(open);
         }
@@ -712,9 +711,9 @@ public static class SpaceItemBook
     /// reached.
     /// </summary>
     private static SpaceItemResult Full(int open) => SpaceItemResult.Refused("SPACE_ITEM_FULL",
-        open >= 500
-            ? $"the list is full: {500} pratiche wait in it; tell the operator and write no more until they decide some"
-            : $"the list holds {5000} pratiche with «Storico»: tell the operator and write no more for now");
+        open >= SpaceItemLimits.Queue
+            ? $"the list is full: {SpaceItemLimits.Queue} pratiche wait in it; tell the operator and write no more until they decide some"
+            : $"the list holds {SpaceItemLimits.Total} pratiche with «Storico»: tell the operator and write no more for now");
 
     /// <summary>Recorded - given overlaid: the given members replace, a member sent as null empties, the others stay; no values means no change.</summary>
     private static JsonObject Merge(JsonObject was, JsonObject? given)

@@ -95,7 +95,7 @@ public static class SpaceItemActReasons
         // Both placeholders are always supplied, so a wording may use {detail} or {minutes}
         // whatever the code. The minutes value is formatted with the invariant culture so the
         // number reads the same in every locale. A null detail becomes an empty string.
-        var words = UiText.Get($"engine_space.item_act_reason_{code}", new (string, object)[] { ("detail", detail ?? ""), ("minutes", 15.ToString(System.Globalization.CultureInfo.InvariantCulture)) });
+        var words = UiText.Get($"engine_space.item_act_reason_{code}", ("detail", detail ?? ""), ("minutes", SpaceItemLimits.ActQueueMinutes.ToString(System.Globalization.CultureInfo.InvariantCulture)));
         // The detail is appended only for refused and only when it is not blank. Other codes never
         // get it after the wording, though their text may still show it through {detail}.
         return code == Refused && !string.IsNullOrWhiteSpace(detail) ? $"{words} {detail}" : words;

@@ -38,9 +38,9 @@ public static class SpaceItemColumns
     /// </summary>
     public static IReadOnlyList<SpaceColumn> Of(IReadOnlyList<SpaceColumn> declared)
     {
-        // The 7 must equal the number of Reserve calls below and the length of Reserved, or the
-        // array either throws on overflow or ends with null slots.
-        var columns = new SpaceColumn[declared.Count + 7];
+        // Reserved.Count must equal the number of Reserve calls below, or the array either throws on
+        // overflow or ends with null slots.
+        var columns = new SpaceColumn[declared.Count + Reserved.Count];
         var at = 0;
 
         foreach (var column in declared)

@@ -104,7 +104,7 @@ public sealed class GitHubClient(HttpClient http)
         var spent = response.Headers.TryGetValues("X-RateLimit-Remaining", out var remaining) && remaining.FirstOrDefault() == "0";
         var status = (int)response.StatusCode;
         // GitHub's secondary rate limit: a 429, or a 403 with Retry-After.
-        var slowed = status == 429 || response.Headers.RetryAfter is not null;
+        var slowed = response.StatusCode == HttpStatusCode.TooManyRequests || response.Headers.RetryAfter is not null;
         var (kind, words) = response.StatusCode switch
         {
             HttpStatusCode.Forbidden or HttpStatusCode.TooManyRequests when spent =>

@@ -452,7 +452,7 @@ public sealed partial class GitHubConnector(GitHubClient client) : IConnector
                 pull = pullAnswer.Json();
                 var filesAnswer =
                     await client.GetAsync(call.Api, call.Token, $"/repos/{repo}/pulls/{number}/files",
-                        [new("per_page", "100")], ct);
+                        [new("per_page", MaxPerPage.ToString(CultureInfo.InvariantCulture))], ct);
                 files = filesAnswer.Json();
             }
 
