@@ -95,7 +95,7 @@ public static class SpaceItemBook
             {
                 // taken is not among the writable states. It gets its own message because only the
                 // operator takes a pratica.
-                refusal = "taken".Equals(state, StringComparison.Ordinal)
+                refusal = SpaceItemStates.Taken.Equals(state, StringComparison.Ordinal)
                     ? "state taken is the operator's: only they take a pratica"
                     : $"state is one of {string.Join(", ", SpaceItemStates.Writable)}";
                 return false;
@@ -479,21 +479,21 @@ public static class SpaceItemBook
             }
             // Without a state the pratica starts in review. A closed state given here sets
             // ClosedAt at once.
-            var made = new SpaceItem(spaceId, table, write.Key, write.Title, write.State ?? "review", origin,
+            var made = new SpaceItem(spaceId, table, write.Key, write.Title, write.State ?? SpaceItemStates.Review, origin,
                 write.Values ?? new JsonObject(), write.Note is { Length: > 0 } ? write.Note : null,
-                write.Source, write.Compare ?? [], write.Row, now, now, "coworker")
+                write.Source, write.Compare ?? [], write.Row, now, now, SpaceItemActors.Coworker)
             {
                 OriginRef = originRef,
                 ClosedAt = SpaceItemStates.Closed.Contains(write.State ?? "") ? now : null,
             };
             // The act version base is null because no earlier act exists.
-            var actMade = SpaceItemActBook.Next(null, null, write.Act, "coworker", now);
+            var actMade = SpaceItemActBook.Next(null, null, write.Act, SpaceItemActors.Coworker, now);
             if (actMade is not null)
             {
                 made = SpaceItemActBook.WithAct(made, actMade, null);
             }
-            return new SpaceItemResult(made, new SpaceItemEvent(spaceId, table, write.Key, now, "added", null, made.State,
-                "coworker") { ActVersion = actMade?.Version, Outcome = actMade is null ? null : "written" }, null, true, false)
+            return new SpaceItemResult(made, new SpaceItemEvent(spaceId, table, write.Key, now, SpaceItemEventKinds.Added, null, made.State,
+                SpaceItemActors.Coworker) { ActVersion = actMade?.Version, Outcome = actMade is null ? null : SpaceItemActOutcomes.Written }, null, true, false)
             { NewAct = actMade };
         }
         // Nothing about the pratica changes while its act runs, not even its title or values.
@@ -505,12 +505,12 @@ public static class SpaceItemBook
 
         // This is worked out before the gate. A closed pratica passes the gate only with state
         // review and a note, and that move counts toward the open limit.
-        var reviving = write.State is "review" or "ready" && !existing.IsOpen;
+        var reviving = write.State is SpaceItemStates.Review or SpaceItemStates.Ready && !existing.IsOpen;
         // Taken and closed pratiche share one rule: the coworker may only send them back to
         // review, and must say why in a note.
-        if (existing.State == "taken" || !existing.IsOpen)
+        if (existing.State == SpaceItemStates.Taken || !existing.IsOpen)
         {
-            if (write.State != "review" || write.Note is not { Length: > 0 })
+            if (write.State != SpaceItemStates.Review || write.Note is not { Length: > 0 })
             {
                 return SpaceItemResult.Refused("SPACE_ITEM_HANDS",
                     $"the pratica {Clip(existing.Key, 40)} is {StateWords(existing.State)}: only the operator closes or takes one; to put it back among those to look at, write state review with a note that says why");
@@ -535,7 +535,7 @@ public static class SpaceItemBook
             Row = write.Row ?? existing.Row,
             State = write.State ?? existing.State,
             Updated = now,
-            UpdatedBy = "coworker",
+            UpdatedBy = SpaceItemActors.Coworker,
         };
         // ClosedAt follows the open/closed boundary. Reopening also clears the closing reason.
         if (!copy.IsOpen && existing.IsOpen)
@@ -548,7 +548,7 @@ public static class SpaceItemBook
         }
         // The new act is numbered on from the current version or, failing that, the last one, so
         // versions keep rising across a WithoutAct.
-        var actCasted = SpaceItemActBook.Next(existing.ActVersion ?? existing.ActLastVersion, existing.ActDigest, write.Act, "coworker", now);
+        var actCasted = SpaceItemActBook.Next(existing.ActVersion ?? existing.ActLastVersion, existing.ActDigest, write.Act, SpaceItemActors.Coworker, now);
         if (actCasted is not null)
         {
             copy = SpaceItemActBook.WithAct(copy, actCasted, existing.ActSeen);
@@ -563,9 +563,9 @@ public static class SpaceItemBook
             copy = copy with { OriginRef = originRefCopy };
         }
         // One event per write, by priority: a new act, then a state change, then any other update.
-        var ev = actCasted is not null ? "act" : copy.State != existing.State ? "state" : "updated";
+        var ev = actCasted is not null ? SpaceItemEventKinds.Act : copy.State != existing.State ? SpaceItemEventKinds.State : SpaceItemEventKinds.Updated;
         return new SpaceItemResult(copy, new SpaceItemEvent(spaceId, table, existing.Key, now, ev, existing.State, copy.State,
-            "coworker") { ActVersion = actCasted?.Version, Outcome = actCasted is null ? null : "written" })
+            SpaceItemActors.Coworker) { ActVersion = actCasted?.Version, Outcome = actCasted is null ? null : SpaceItemActOutcomes.Written })
         { NewAct = actCasted };
     }
 
@@ -583,10 +583,10 @@ public static class SpaceItemBook
             {
                 return Full(open);
             }
-            var actMade = SpaceItemActBook.Next(null, null, act, "rule", now);
+            var actMade = SpaceItemActBook.Next(null, null, act, SpaceItemActors.Rule, now);
             var rule = actMade is not null ? SpaceItemActBook.WithAct(made, actMade, null) : made;
-            return new SpaceItemResult(rule, new SpaceItemEvent(made.SpaceId, made.Table, made.Key, now, "added", null, made.State,
-                "rule") { ActVersion = actMade?.Version, Outcome = actMade is null ? null : "written" }, null, true, false)
+            return new SpaceItemResult(rule, new SpaceItemEvent(made.SpaceId, made.Table, made.Key, now, SpaceItemEventKinds.Added, null, made.State,
+                SpaceItemActors.Rule) { ActVersion = actMade?.Version, Outcome = actMade is null ? null : SpaceItemActOutcomes.Written }, null, true, false)
             { NewAct = actMade };
         }
         // A rule leaves an open pratica exactly as it is and records no event.
@@ -626,13 +626,13 @@ public static class SpaceItemBook
             copy = SpaceItemActBook.WithoutAct(copy);
         }
         var actCasted = keepAct ? null : SpaceItemActBook.Next(
-            existing.ActVersion ?? existing.ActLastVersion, existing.ActDigest, act, "rule", now);
+            existing.ActVersion ?? existing.ActLastVersion, existing.ActDigest, act, SpaceItemActors.Rule, now);
         if (actCasted is not null)
         {
             copy = SpaceItemActBook.WithAct(copy, actCasted, existing.ActSeen);
         }
-        return new SpaceItemResult(copy, new SpaceItemEvent(made.SpaceId, made.Table, made.Key, now, "state", existing.State,
-            copy.State, "rule") { ActVersion = actCasted?.Version, Outcome = actCasted is null ? null : "written" })
+        return new SpaceItemResult(copy, new SpaceItemEvent(made.SpaceId, made.Table, made.Key, now, SpaceItemEventKinds.State, existing.State,
+            copy.State, SpaceItemActors.Rule) { ActVersion = actCasted?.Version, Outcome = actCasted is null ? null : SpaceItemActOutcomes.Written })
         { NewAct = actCasted };
     }
 
@@ -653,10 +653,10 @@ public static class SpaceItemBook
         // or failed as done.
         var legal = actor switch
         {
-            "operator" => item.IsOpen
-                ? to is "taken" or "done" or "discarded" && to != from
-                : to == "review",
-            "rule" => from is "review" or "ready" or "failed" && to == "done",
+            SpaceItemActors.Operator => item.IsOpen
+                ? to is SpaceItemStates.Taken or SpaceItemStates.Done or SpaceItemStates.Discarded && to != from
+                : to == SpaceItemStates.Review,
+            SpaceItemActors.Rule => from is SpaceItemStates.Review or SpaceItemStates.Ready or SpaceItemStates.Failed && to == SpaceItemStates.Done,
             _ => false,
         };
         if (!legal)
@@ -677,15 +677,15 @@ public static class SpaceItemBook
             Reason = StoredReason(reason),
             ClosedAt = SpaceItemStates.Closed.Contains(to) ? now : null,
         };
-        return new SpaceItemResult(moved, new SpaceItemEvent(item.SpaceId, item.Table, item.Key, now, "state", from, to, actor));
+        return new SpaceItemResult(moved, new SpaceItemEvent(item.SpaceId, item.Table, item.Key, now, SpaceItemEventKinds.State, from, to, actor));
     }
 
     /// <summary>Writes a rule's reason on the pratica with an «updated» event; the same reason again changes nothing.</summary>
     public static SpaceItemResult Annotate(SpaceItem item, string reason, DateTimeOffset now)
         => item.Reason == StoredReason(reason)
             ? new SpaceItemResult(item, null, null, false, true)
-            : new SpaceItemResult(item with { Reason = StoredReason(reason), Updated = now, UpdatedBy = "rule" },
-                new SpaceItemEvent(item.SpaceId, item.Table, item.Key, now, "updated", item.State, item.State, "rule"), null, false, false);
+            : new SpaceItemResult(item with { Reason = StoredReason(reason), Updated = now, UpdatedBy = SpaceItemActors.Rule },
+                new SpaceItemEvent(item.SpaceId, item.Table, item.Key, now, SpaceItemEventKinds.Updated, item.State, item.State, SpaceItemActors.Rule), null, false, false);
 
     /// <summary>
     /// The operator reads a pratica: «Seen» marks the first read, with a «seen» event, and the current act is marked as
@@ -703,7 +703,7 @@ public static class SpaceItemBook
                 : new SpaceItemResult(item, null, null, false, true);
         }
         return new SpaceItemResult(item with { Seen = now, ActSeen = version },
-            new SpaceItemEvent(item.SpaceId, item.Table, item.Key, now, "seen", item.State, item.State, "operator"), null, false, false);
+            new SpaceItemEvent(item.SpaceId, item.Table, item.Key, now, SpaceItemEventKinds.Seen, item.State, item.State, SpaceItemActors.Operator), null, false, false);
     }
 
     /// <summary>
@@ -737,12 +737,12 @@ public static class SpaceItemBook
     /// <summary>The words a state has in a refusal.</summary>
     public static string StateWords(string state) => state switch
     {
-        "review" => "waiting to be looked at",
-        "ready" => "ready",
-        "taken" => "taken by the operator",
-        "failed" => "failed",
-        "done" => "done",
-        "discarded" => "discarded",
+        SpaceItemStates.Review => "waiting to be looked at",
+        SpaceItemStates.Ready => "ready",
+        SpaceItemStates.Taken => "taken by the operator",
+        SpaceItemStates.Failed => "failed",
+        SpaceItemStates.Done => "done",
+        SpaceItemStates.Discarded => "discarded",
         _ => state,
     };
 

@@ -251,9 +251,9 @@ internal static class SpaceItemRoutes
 
             // A failed item whose last act ended with an unknown outcome — the reader
             // must be able to tell.
-            bool ran_out = item.State == "failed" && (await spaces.EventsAsync(space, list, item.Key, ct))
-                .LastOrDefault(one => one.Kind == "act" && one.Outcome is "done" or "failed" or "unknown")
-                ?.Outcome == "unknown";
+            bool ran_out = item.State == SpaceItemStates.Failed && (await spaces.EventsAsync(space, list, item.Key, ct))
+                .LastOrDefault(one => one.Kind == SpaceItemEventKinds.Act && one.Outcome is SpaceItemActOutcomes.Done or SpaceItemActOutcomes.Failed or SpaceItemActOutcomes.Unknown)
+                ?.Outcome == SpaceItemActOutcomes.Unknown;
 
             act = new SpaceQueueActDto(kept.Version, kept.Digest, kept.WrittenBy, kept.WrittenAt,
                 changed, item.Running, form is not null, form?.App, form?.Verb,
@@ -300,8 +300,8 @@ internal static class SpaceItemRoutes
     {
         // The argument order must match the counts record. States outside these six are not
         // counted anywhere.
-        return new(Count("review"), Count("ready"), Count("taken"),
-                   Count("failed"), Count("done"), Count("discarded"));
+        return new(Count(SpaceItemStates.Review), Count(SpaceItemStates.Ready), Count(SpaceItemStates.Taken),
+                   Count(SpaceItemStates.Failed), Count(SpaceItemStates.Done), Count(SpaceItemStates.Discarded));
 
         int Count(string state) => items.Count(item => item.State == state);
     }
