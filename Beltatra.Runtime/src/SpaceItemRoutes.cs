@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text.Json.Nodes;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
@@ -10,8 +11,6 @@ using Beltatra.Domain.Spaces;
 using Beltatra.Infrastructure.Loop;
 using Beltatra.Infrastructure.Routines;
 using Beltatra.Infrastructure.Spaces;
-
-using CancellationToken = System.Threading.CancellationToken;
 
 namespace Beltatra.Runtime;
 
@@ -94,18 +93,16 @@ internal static class SpaceItemRoutes
                 var found = await FindAsync(spaces, spaceId, table, body?.Key, ct);
                 if (found.Failure is not null) return found.Failure;
 
-                int version; string digest; System.Text.Json.Nodes.JsonObject values;
-                var given = body?.Version;
+                JsonObject values;
                 // Version, digest and values must all be present. A missing one is a 400 before
                 // any act is read.
-                if (given is not { } shown || string.IsNullOrEmpty(body?.Digest)
+                if (body?.Version is not { } version || string.IsNullOrEmpty(body.Digest)
                     || (values = body.Values!) is null)
                     return Results.BadRequest(new
                     {
                         error = "InvalidRequest",
                         message = UiText.Get("engine_space.item_act_request_invalid"),
                     });
-                version = shown; digest = body.Digest!;
 
                 var (space, list, item, _) = found;
                 // The act is fetched at the version the client saw. A missing revision or a tool
@@ -119,7 +116,7 @@ internal static class SpaceItemRoutes
                 // The version and digest go with the edit, so the service can refuse an edit made
                 // against a stale act.
                 var moved = await spaces.EditActAsync(space, list, item.Key, version,
-                    digest, values, fields, forms.CheckAsync, ct);
+                    body.Digest, values, fields, forms.CheckAsync, ct);
                 if (!moved.Ok) return Refused(moved.Refusal.Code);
 
                 var view = await DetailAsync(space, list, moved.Item!, spaces, forms, false, ct);
@@ -133,20 +130,17 @@ internal static class SpaceItemRoutes
                 var found = await FindAsync(spaces, spaceId, table, body?.Key, ct);
                 if (found.Failure is not null) return found.Failure;
 
-                int version; string digest;
-                var given = body?.Version;
                 // Version and digest are both required, as for an edit. Values are not needed to
                 // start an act.
-                if (given is not { } shown || string.IsNullOrEmpty(body?.Digest))
+                if (body?.Version is not { } version || string.IsNullOrEmpty(body.Digest))
                     return Results.BadRequest(new
                     {
                         error = "InvalidRequest",
                         message = UiText.Get("engine_space.item_act_request_invalid"),
                     });
-                version = shown; digest = body!.Digest!;
 
                 var outcome = await acts.ClickAsync(found.Space!, found.List!, found.Item.Key,
-                    version, digest, body.Asked == true, ct);
+                    version, body.Digest, body.Asked == true, ct);
 
                 // A started act answers 202 with the job id, because the work goes on after the
                 // response. A refusal is localized with the item's title.
@@ -200,7 +194,7 @@ internal static class SpaceItemRoutes
             });
 
         app.MapGet("/v1/spaces/{spaceId}/how",
-            async (string spaceId, SpaceService spaces, Beltatra.Infrastructure.Routines.RoutineCoordinator coordinator, CancellationToken ct) =>
+            async (string spaceId, SpaceService spaces, RoutineCoordinator coordinator, CancellationToken ct) =>
             {
                 var space = await spaces.GetAsync(spaceId, ct);
                 if (space is null) return NotFound("engine_space.not_found");
@@ -214,10 +208,10 @@ internal static class SpaceItemRoutes
     }
 
     private sealed record Found(
-        Beltatra.Domain.Spaces.Space? Space, SpaceTable? List, SpaceItem? Item, IResult? Failure);
+        Space? Space, SpaceTable? List, SpaceItem? Item, IResult? Failure);
 
     private static async Task<SpaceQueueDetailDto> DetailAsync(
-        Beltatra.Domain.Spaces.Space space, SpaceTable list, SpaceItem item,
+        Space space, SpaceTable list, SpaceItem item,
         SpaceService spaces, ItemActForms forms, bool changed, CancellationToken ct)
     {
         SpaceQueueRowDto? row = null;
@@ -244,14 +238,14 @@ internal static class SpaceItemRoutes
             var form = await forms.FormAsync(kept, ct, space.AgentId);
 
             // Who asked, from the item's origin reference: askedBy.label.
-            var context = item.OriginRef?["askedBy"]?["label"] as System.Text.Json.Nodes.JsonValue;
+            var context = item.OriginRef?["askedBy"]?["label"] as JsonValue;
             // An empty or non-string label counts as no asker.
             string? asked = context is not null && context.TryGetValue(out string? said) && said.Length > 0
                 ? said : null;
 
             // A failed item whose last act ended with an unknown outcome — the reader
             // must be able to tell.
-            bool ran_out = item.State == SpaceItemStates.Failed && (await spaces.EventsAsync(space, list, item.Key, ct))
+            bool ranOut = item.State == SpaceItemStates.Failed && (await spaces.EventsAsync(space, list, item.Key, ct))
                 .LastOrDefault(one => one.Kind == SpaceItemEventKinds.Act && one.Outcome is SpaceItemActOutcomes.Done or SpaceItemActOutcomes.Failed or SpaceItemActOutcomes.Unknown)
                 ?.Outcome == SpaceItemActOutcomes.Unknown;
 
@@ -263,7 +257,7 @@ internal static class SpaceItemRoutes
                     field.Description, field.Editable, field.Value, field.Giver,
                     field.Destination, field.Reference, field.Shown,
                     field.Flags ?? Array.Empty<string>())).ToList(),
-                asked, ran_out, form?.Blocked,
+                asked, ranOut, form?.Blocked,
                 await spaces.ActQueuedAsync(space, item, ct));
         }
 
@@ -310,11 +304,11 @@ internal static class SpaceItemRoutes
     /// A copy of the row the item is about, matched on its key values; null when
     /// no row matches.
     /// </summary>
-    private static System.Text.Json.Nodes.JsonArray? RowOf(SpaceTableData data, SpaceItemRow about)
+    private static JsonArray? RowOf(SpaceTableData data, SpaceItemRow about)
     {
         foreach (var node in data.Rows)
         {
-            var row = node as System.Text.Json.Nodes.JsonArray;
+            var row = node as JsonArray;
             if (row is null) continue;
             // Every key pair must match. A key column missing from the table, or a null on either
             // side, fails the match. Values are compared by their text form, so a number and a
@@ -325,7 +319,7 @@ internal static class SpaceItemRoutes
                 return at >= 0 && at < row.Count && row[at] is { } here && pair.Value is { } there
                     && SpaceTriggerJudge.Text(here) == SpaceTriggerJudge.Text(there);
             }))
-                return (System.Text.Json.Nodes.JsonArray)row.DeepClone();
+                return (JsonArray)row.DeepClone();
         }
         return null;
     }
