@@ -1,4 +1,3 @@
-using System.CodeDom.Compiler;
 using System.Globalization;
 using System.IO;
 using System.Text;
@@ -79,7 +78,7 @@ public sealed partial class GitHubConnector(GitHubClient client) : IConnector
     private const string NamesSchema = """{"type":"string","description":"Comma-separated."}""";
 
     public ConnectorDescriptor Descriptor => new(
-        "github",
+        GitHubPackage.AppId,
         [
             new ConnectionSettingField(ApiUrlSetting, UiText.Get("github.setting.api_url"),
                 Secret: false, Type: ConnectionSettingType.Url),
@@ -379,13 +378,13 @@ public sealed partial class GitHubConnector(GitHubClient client) : IConnector
             found = await client.GetAsync(call.Api, call.Token, $"/repos/{repo}/{kind}", [..rest, ..query], ct);
         }
 
-        using var document2 = found.Json();
+        using var foundDocument = found.Json();
         // Search answers wrap the list in an object under "items"; the plain list endpoints answer
         // with the array itself.
-        var raw = document2.RootElement.ValueKind == JsonValueKind.Object &&
-                  document2.RootElement.TryGetProperty("items", out var arrayAt)
+        var raw = foundDocument.RootElement.ValueKind == JsonValueKind.Object &&
+                  foundDocument.RootElement.TryGetProperty("items", out var arrayAt)
             ? arrayAt
-            : document2.RootElement;
+            : foundDocument.RootElement;
         // The issues endpoint also returns pull requests, marked by a pull_request property; they
         // are dropped unless pulls were asked for. A page can therefore hold fewer rows than
         // per_page while has_next is still true.

@@ -75,6 +75,6 @@ public sealed class GitHubPackage : IBeltatraApp
 
     /// <inheritdoc />
     public PackagedApi Api(IConfiguration configuration) =>
-        PackagedApi.FromAssembly(typeof(GitHubPackage).Assembly, "github-api.json", GitHubClient.DefaultAddress, "token")
-            with { AddressSetting = "api_url" };
+        PackagedApi.FromAssembly(typeof(GitHubPackage).Assembly, "github-api.json", GitHubClient.DefaultAddress, GitHubConnector.TokenSecret)
+            with { AddressSetting = GitHubConnector.ApiUrlSetting };
 }
