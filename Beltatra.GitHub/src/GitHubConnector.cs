@@ -266,7 +266,7 @@ public sealed partial class GitHubConnector(GitHubClient client) : IConnector
         // The page is capped at 1000 so that a page number cannot grow without bound.
         var page = call.Integer("page", 1, 1_000) ?? 1;
         var perPage = call.Integer("per_page", 1, MaxPerPage) ?? DefaultPerPage;
-        var query = (List<KeyValuePair<string, string>>)[
+        List<KeyValuePair<string, string>> query = [
             new("per_page", perPage.ToString(CultureInfo.InvariantCulture)),
             new("page", page.ToString(CultureInfo.InvariantCulture))
         ];
@@ -366,7 +366,7 @@ public sealed partial class GitHubConnector(GitHubClient client) : IConnector
         }
         else
         {
-            var rest = (List<KeyValuePair<string, string>>)[
+            List<KeyValuePair<string, string>> rest = [
                 new("state", state), new("sort", "updated"), new("direction", "desc")
             ];
             if (kind == "issues")
