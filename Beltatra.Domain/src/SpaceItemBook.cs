@@ -548,10 +548,10 @@ public static class SpaceItemBook
         }
         // The new act is numbered on from the current version or, failing that, the last one, so
         // versions keep rising across a WithoutAct.
-        var actCasted = SpaceItemActBook.Next(existing.ActVersion ?? existing.ActLastVersion, existing.ActDigest, write.Act, SpaceItemActors.Coworker, now);
-        if (actCasted is not null)
+        var newAct = SpaceItemActBook.Next(existing.ActVersion ?? existing.ActLastVersion, existing.ActDigest, write.Act, SpaceItemActors.Coworker, now);
+        if (newAct is not null)
         {
-            copy = SpaceItemActBook.WithAct(copy, actCasted, existing.ActSeen);
+            copy = SpaceItemActBook.WithAct(copy, newAct, existing.ActSeen);
             // askedBy reflects only the latest act's asker. It is removed, and put back only when
             // the current call's originRef carries one.
             var originRefCopy = existing.OriginRef is null ? new JsonObject() : (JsonObject)existing.OriginRef.DeepClone();
@@ -563,10 +563,10 @@ public static class SpaceItemBook
             copy = copy with { OriginRef = originRefCopy };
         }
         // One event per write, by priority: a new act, then a state change, then any other update.
-        var ev = actCasted is not null ? SpaceItemEventKinds.Act : copy.State != existing.State ? SpaceItemEventKinds.State : SpaceItemEventKinds.Updated;
+        var ev = newAct is not null ? SpaceItemEventKinds.Act : copy.State != existing.State ? SpaceItemEventKinds.State : SpaceItemEventKinds.Updated;
         return new SpaceItemResult(copy, new SpaceItemEvent(spaceId, table, existing.Key, now, ev, existing.State, copy.State,
-            SpaceItemActors.Coworker) { ActVersion = actCasted?.Version, Outcome = actCasted is null ? null : SpaceItemActOutcomes.Written })
-        { NewAct = actCasted };
+            SpaceItemActors.Coworker) { ActVersion = newAct?.Version, Outcome = newAct is null ? null : SpaceItemActOutcomes.Written })
+        { NewAct = newAct };
     }
 
     /// <summary>
@@ -625,15 +625,15 @@ public static class SpaceItemBook
         {
             copy = SpaceItemActBook.WithoutAct(copy);
         }
-        var actCasted = keepAct ? null : SpaceItemActBook.Next(
+        var newAct = keepAct ? null : SpaceItemActBook.Next(
             existing.ActVersion ?? existing.ActLastVersion, existing.ActDigest, act, SpaceItemActors.Rule, now);
-        if (actCasted is not null)
+        if (newAct is not null)
         {
-            copy = SpaceItemActBook.WithAct(copy, actCasted, existing.ActSeen);
+            copy = SpaceItemActBook.WithAct(copy, newAct, existing.ActSeen);
         }
         return new SpaceItemResult(copy, new SpaceItemEvent(made.SpaceId, made.Table, made.Key, now, SpaceItemEventKinds.State, existing.State,
-            copy.State, SpaceItemActors.Rule) { ActVersion = actCasted?.Version, Outcome = actCasted is null ? null : SpaceItemActOutcomes.Written })
-        { NewAct = actCasted };
+            copy.State, SpaceItemActors.Rule) { ActVersion = newAct?.Version, Outcome = newAct is null ? null : SpaceItemActOutcomes.Written })
+        { NewAct = newAct };
     }
 
     /// <summary>
